@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Puzzle.Scripts.Data.Text
+{
+    public class DialogueSystem : MonoBehaviour {}
+}

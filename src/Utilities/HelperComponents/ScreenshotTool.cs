@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Assets.Utilities.HelperComponents
+{
+    public class ScreenshotTool : MonoBehaviour {}
+}
