@@ -53,7 +53,7 @@ namespace Assets.Lornetia.Scripts.Data {
         public bool UpdateHighscore(EncodedInt difficultyLevel, EncodedInt score) {
             if (!_highscores.ContainsKey(difficultyLevel) || _highscores[difficultyLevel].Value < score.Value) {
                 _highscores[difficultyLevel] = score;
-                if (_highscoreChanges.Find(entry => entry[0] == difficultyLevel) != null) {
+                if (_highscoreChanges.Find(entry => entry[0] == difficultyLevel) == null) {
                     _highscoreChanges.Add(new[] { difficultyLevel, score });
                 }
                 _lastChangeTimeStamp = DateTime.Now.Ticks;

@@ -48,6 +48,9 @@ namespace Assets.Lornetia.Scripts.Logic
         [SerializeField]
         private ScreenTouchAnimation _screenTouchAnimation = null;
 
+        [SerializeField]
+        private FailureFeedback _failureFeedback = null;
+
         /// <summary>
         /// Set by StartSession and read throughout the session for tempo, particle amounts and
         /// player assistance, so it must be assigned before SessionRoutine runs.
@@ -284,10 +287,9 @@ namespace Assets.Lornetia.Scripts.Logic
                 RightReaction(rightAction, 1f - (_phaseTime / _phaseDuration));
 
                 _numberOfSuscededTasks++;
-                // Being an out argument, _beatSegmentDuration is always overwritten here, but
-                // SoundManager gets the new tempo only when the setup reports a speed-up, which
-                // also restarts the success count from zero.
-                if (_difficulty.GetBeatSegmentDuration(_speedLevel, _numberOfSuscededTasks, out _beatSegmentDuration))
+                // _beatSegmentDuration changes only when the setup reports a speed-up, which then
+                // hands SoundManager the new tempo and restarts the success count from zero.
+                if (_difficulty.GetBeatSegmentDuration(_speedLevel, _numberOfSuscededTasks, ref _beatSegmentDuration))
                 {
                     _speedLevel++;
                     _numberOfSuscededTasks = 0;
@@ -318,6 +320,7 @@ namespace Assets.Lornetia.Scripts.Logic
             Coroutine touchAnimationRoutine = null;
             yield return new WaitForSeconds(0.5f);
 
+            _failureFeedback.Show(rightAction, rightOrientation, wrongAction, wrongOrientation);
             touchAnimationRoutine = StartCoroutine(ShowScreenTouchAnimation());
             _uiBack.SetActive(false);
 
@@ -339,6 +342,7 @@ namespace Assets.Lornetia.Scripts.Logic
 
             StopCoroutine(touchAnimationRoutine);
             _screenTouchAnimation.gameObject.SetActive(false);
+            _failureFeedback.Clear();
             Done();
         }
 

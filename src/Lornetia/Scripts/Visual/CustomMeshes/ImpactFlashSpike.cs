@@ -1,5 +1,4 @@
 using Assets.Utilities.Attributes;
-using Assets.Utilities.Meshes;
 using UnityEngine;
 
 namespace Assets.Lornetia.Scripts.Visual.CustomMeshes

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace Assets.Lornetia.Scripts.Visual.UI
+{
+    public class ScreenTouchAnimation : MonoBehaviour {}
+}
