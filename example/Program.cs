@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -29,7 +30,12 @@ namespace Example
                     Print("sound: " + clip.name);
                 }
             };
-            scene.Stepped += () => shown = PrintChanges(shown, Snapshot(scene));
+            // Frames run in real time, so that web requests are answered while the game runs.
+            scene.Stepped += () =>
+            {
+                shown = PrintChanges(shown, Snapshot(scene));
+                Thread.Sleep((int)(Time.deltaTime * 1000));
+            };
 
             string line;
             while (!EngineHost.QuitRequested && (line = Console.ReadLine()) != null)

@@ -4,6 +4,7 @@
  */
 using System;
 using System.IO;
+using System.Reflection;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -26,7 +27,7 @@ namespace Lornetia.Tests
             Environment.SetEnvironmentVariable("LORNETIA_SERVER", "http://127.0.0.1:9");
         }
 
-        /// <summary>Unloads what a test before left and builds the scene anew, the phone held tilted and quiet.</summary>
+        /// <summary>Unloads what a test before left and builds the scene anew, the phone lying flat and quiet.</summary>
         public static Scene Fresh(bool build = true)
         {
             EngineHost.Unload();
@@ -36,7 +37,7 @@ namespace Lornetia.Tests
             Microphone.SetBlowing(false);
             TouchScreenKeyboard.SetSupported(true);
             var scene = build ? Scene.Build() : null;
-            scene?.Hold("tilted");
+            scene?.Hold("flat");
             return scene;
         }
 
@@ -73,9 +74,18 @@ namespace Lornetia.Tests
             Microphone.SetBlowing(false);
         }
 
-        /// <summary>A move that is wrong for the call and not filtered out: a shake for Touch, else a touch.</summary>
+        /// <summary>
+        /// A move that is wrong for the call and not filtered out: the other orientation at once for
+        /// a sit-up or lie-down (which no held phone can answer then), a shake for a touch, else a touch.
+        /// </summary>
         public static void AnswerWrong(Scene scene, int call)
         {
+            if (call == SitUp || call == LayDown)
+            {
+                scene.Hold(call == SitUp ? "flat" : "upright");
+                scene.Wait(4f);
+                return;
+            }
             scene.Wait(0.4f);
             if (call == Touch)
             {
@@ -87,6 +97,9 @@ namespace Lornetia.Tests
             }
             scene.Wait(1f);
         }
+
+        public static T Field<T>(object target, string name) =>
+            (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
         /// <summary>After a failure: lift the fingers, touch again, and the menu comes back.</summary>
         public static void BackToMenu(Scene scene)
