@@ -40,12 +40,14 @@ namespace Example
             string line;
             while (!EngineHost.QuitRequested && (line = Console.ReadLine()) != null)
             {
-                var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-                if (words.Length == 0 || words[0].StartsWith("#"))
+                // A # starts a comment.
+                line = line.Split('#')[0].Trim();
+                var words = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0)
                 {
                     continue;
                 }
-                Console.WriteLine("> " + line.Trim());
+                Console.WriteLine("> " + line);
                 try
                 {
                     Run(scene, words[0], words.Length > 1 ? words[1].Trim() : string.Empty);
