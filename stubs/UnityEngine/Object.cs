@@ -164,6 +164,7 @@ namespace UnityEngine
                 }
             }
             var component = (Component)Activator.CreateInstance(type, true);
+            InitSerializedCollections(component);
             if (component is RectTransform rect)
             {
                 transform.MoveTo(rect);
@@ -177,6 +178,29 @@ namespace UnityEngine
                 component.Activated();
             }
             return component;
+        }
+
+        /// <summary>As the engine's serializer does for a new component: serialized arrays and lists start empty, not null.</summary>
+        private static void InitSerializedCollections(Component component)
+        {
+            for (var type = component.GetType(); type != typeof(MonoBehaviour) && type != typeof(Component) && type != null; type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if ((!field.IsPublic && !field.IsDefined(typeof(SerializeField))) || field.IsDefined(typeof(NonSerializedAttribute)) || field.IsInitOnly || field.GetValue(component) != null)
+                    {
+                        continue;
+                    }
+                    if (field.FieldType.IsArray)
+                    {
+                        field.SetValue(component, Array.CreateInstance(field.FieldType.GetElementType(), 0));
+                    }
+                    else if (field.FieldType.IsGenericType && field.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+                    {
+                        field.SetValue(component, Activator.CreateInstance(field.FieldType));
+                    }
+                }
+            }
         }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));

@@ -38,6 +38,10 @@ namespace UnityEngine
         private volatile float _uploadProgress;
         private volatile bool _isDone;
 
+        // As in the engine, a request shows its outcome from the next frame on, never within the
+        // frame (or the call) that started it.
+        private readonly int _startFrame = Time.frameCount;
+
         public WWW(string url, WWWForm form)
         {
             var fields = new List<KeyValuePair<string, string>>();
@@ -50,22 +54,27 @@ namespace UnityEngine
 
         public bool isDone
         {
-            get { return _isDone; }
+            get { return Started && _isDone; }
         }
 
         public string error
         {
-            get { return _error; }
+            get { return Started ? _error : null; }
         }
 
         public string text
         {
-            get { return _text; }
+            get { return Started ? _text : string.Empty; }
         }
 
         public float uploadProgress
         {
-            get { return _uploadProgress; }
+            get { return Started ? _uploadProgress : 0f; }
+        }
+
+        private bool Started
+        {
+            get { return Time.frameCount > _startFrame; }
         }
 
         private async Task Post(string url, List<KeyValuePair<string, string>> fields)

@@ -4,6 +4,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Example;
 using UnityEngine;
@@ -31,6 +32,11 @@ namespace Lornetia.Tests
         public static Scene Fresh(bool build = true)
         {
             EngineHost.Unload();
+            // A new launch has no log handlers of unloaded scenes' ErrorReporters, which would
+            // answer each logged error with another one, endlessly.
+            var field = typeof(Application).GetField("logMessageReceived", BindingFlags.Static | BindingFlags.NonPublic);
+            var handlers = ((Delegate)field.GetValue(null))?.GetInvocationList() ?? new Delegate[0];
+            field.SetValue(null, Delegate.Combine(handlers.Where(h => !(h.Target is UnityEngine.Object o) || o != null).ToArray()));
             PlayerPrefs.DeleteAll();
             Input.SetTouchCount(0);
             Input.SetTouchSupported(true);

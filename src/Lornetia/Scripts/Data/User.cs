@@ -88,7 +88,7 @@ namespace Assets.Lornetia.Scripts.Data {
             foreach(var entry in new List<KeyValuePair<EncodedInt, EncodedInt>>(_highscores)) {
                 if (otherUser._highscores.ContainsKey(entry.Key) && otherUser._highscores[entry.Key].Value > entry.Value.Value) {
                     _highscores[entry.Key] = otherUser._highscores[entry.Key];
-                    _highscoreChanges.Add(new[]{entry.Key, entry.Value});
+                    _highscoreChanges.Add(new[]{entry.Key, _highscores[entry.Key]});
                 }
             }
             
