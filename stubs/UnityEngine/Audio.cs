@@ -14,8 +14,6 @@ namespace UnityEngine
 
         public int frequency { get; private set; }
 
-        public int samples => Samples.Length;
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, Samples = new float[lengthSamples], frequency = frequency };
     }

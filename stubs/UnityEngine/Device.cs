@@ -93,9 +93,9 @@ namespace UnityEngine
 
         public static string[] devices { get; private set; } = { "Built-in Microphone" };
 
-        public static bool Blowing { get; private set; }
+        private static bool _blowing;
 
-        public static void SetBlowing(bool blowing) => Blowing = blowing;
+        public static void SetBlowing(bool blowing) => _blowing = blowing;
 
         public static void SetDevices(params string[] names) => devices = names;
 
@@ -124,7 +124,7 @@ namespace UnityEngine
                 for (var i = 0; i < count; i++)
                 {
                     var sample = 0f;
-                    if (Blowing)
+                    if (_blowing)
                     {
                         var white = (float)(Noise.NextDouble() * 2 - 1);
                         _low += 0.13f * (white - _low);

@@ -481,10 +481,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value); }
 
-        public int childCount => Children.Count;
-
-        public Transform GetChild(int index) => Children[index];
-
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
