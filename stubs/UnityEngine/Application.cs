@@ -172,9 +172,12 @@ namespace UnityEngine
             return (T)obj;
         }
 
+        /// <summary>What the engine serializes: public and [SerializeField] fields, not [NonSerialized] ones.</summary>
+        internal static bool IsSerialized(FieldInfo field) =>
+            (field.IsPublic || field.IsDefined(typeof(SerializeField))) && !field.IsDefined(typeof(NonSerializedAttribute));
+
         private static IEnumerable<FieldInfo> Fields(Type type) =>
-            type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsDefined(typeof(NonSerializedAttribute)));
+            type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(IsSerialized);
     }
 
     public static class Screen

@@ -187,7 +187,7 @@ namespace UnityEngine
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((!field.IsPublic && !field.IsDefined(typeof(SerializeField))) || field.IsDefined(typeof(NonSerializedAttribute)) || field.IsInitOnly || field.GetValue(component) != null)
+                    if (!JsonUtility.IsSerialized(field) || field.IsInitOnly || field.GetValue(component) != null)
                     {
                         continue;
                     }
