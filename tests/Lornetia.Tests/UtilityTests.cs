@@ -185,7 +185,14 @@ namespace Lornetia.Tests
         {
             var prefab = Inactive("Duck");
             prefab.AddComponent<Pooled>();
+            var placed = Inactive("Pools").AddComponent<PoolManager>();
+            Scene.Wire(placed, "_toInstantiate", new[] { new PoolData { Name = "stars", Prefab = prefab, InitialNumber = 2 } });
+            placed.gameObject.SetActive(true);
+            Assert.Same(placed, PoolManager.Instance);
+            Assert.Equal(2, PoolManager.Instance["stars"].StoredInstancesCount);
+            Object.Destroy(placed.gameObject);
             var manager = PoolManager.Instance;
+            Assert.NotSame(placed, manager);
             Assert.Same(manager, PoolManager.Instance);
             var pool = manager.Add(prefab, "ducks", 2);
             Assert.Null(manager.Add(prefab, "ducks", 1));
@@ -301,6 +308,8 @@ namespace Lornetia.Tests
             var yes = new EncodedBool(true);
             Assert.True(yes.Value && yes == true && true == yes && yes == new EncodedBool(true) && yes != new EncodedBool(false));
             Assert.True(new EncodedBool() == false);
+            Assert.True(yes.Equals(new EncodedBool(true)) && yes.Equals((object)new EncodedBool(true)) && !yes.Equals(new EncodedBool(false)) && !yes.Equals(null) && !yes.Equals(true));
+            Assert.Equal(yes.GetHashCode(), new EncodedBool(true).GetHashCode());
             yes.Value = false;
             Assert.True(yes == false && yes != true && yes == new EncodedBool());
         }

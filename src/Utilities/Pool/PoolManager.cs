@@ -9,7 +9,7 @@ namespace Assets.Utilities.Pool
         #region Static members
 
         private static PoolManager _poolManager;
-        private static bool _initialized;           // is initialization done
+        private bool _initialized;                  // is initialization done
         private static bool _appIsQuiting;          // to avoid double destruction of this component
 
         /// <summary>
@@ -154,6 +154,7 @@ namespace Assets.Utilities.Pool
                 return;
             }
             _poolManager = this;
+            Init();
         }
 
         void OnApplicationQuit()

@@ -47,7 +47,7 @@ namespace Assets.Utilities.Types.Encoded
 
         public bool Equals(EncodedBool other)
         {
-            return !ReferenceEquals(other, null) && _value == other._value;
+            return !ReferenceEquals(other, null) && Value == other.Value;
         }
 
         public override bool Equals(object obj)
@@ -59,7 +59,7 @@ namespace Assets.Utilities.Types.Encoded
 
         public override int GetHashCode()
         {
-            return _value.GetHashCode();
+            return Value.GetHashCode();
         }
 
         #region Operators
