@@ -90,6 +90,7 @@ namespace UnityEngine
         private static readonly System.Random Noise = new System.Random();
         private static float _low;
         private static float _lower;
+        private static int _minFrequency = Frequency, _maxFrequency = Frequency;
 
         public static string[] devices { get; private set; } = { "Built-in Microphone" };
 
@@ -99,19 +100,30 @@ namespace UnityEngine
 
         public static void SetDevices(params string[] names) => devices = names;
 
+        /// <summary>The rates the microphone reports; 0, 0 means that it records at any rate.</summary>
+        public static void SetDeviceCaps(int minFreq = Frequency, int maxFreq = Frequency) => (_minFrequency, _maxFrequency) = (minFreq, maxFreq);
+
         public static void GetDeviceCaps(string deviceName, out int minFreq, out int maxFreq)
         {
-            minFreq = Frequency;
-            maxFreq = Frequency;
+            minFreq = _minFrequency;
+            maxFreq = _maxFrequency;
         }
 
+        /// <summary>Records nothing and returns null for a device that isn't there or a rate of 0.</summary>
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
         {
+            if (Array.IndexOf(devices, deviceName) < 0 || frequency <= 0)
+            {
+                Recording.Remove(deviceName);
+                return null;
+            }
             var clip = AudioClip.Create("Microphone", lengthSec * frequency, 1, frequency, false);
             clip.Position = 1;
             Recording[deviceName] = clip;
             return clip;
         }
+
+        public static bool IsRecording(string deviceName) => Recording.ContainsKey(deviceName);
 
         public static int GetPosition(string deviceName) => Recording.TryGetValue(deviceName, out var clip) ? clip.Position : 0;
 

@@ -21,7 +21,8 @@ namespace Lornetia.Tests
 
         static Game()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "lornetia-tests-" + Environment.ProcessId);
+            // Its name holds "user", as a phone's data folder may (/data/user/0/...): only the file takes the player's id.
+            var folder = Path.Combine(Path.GetTempPath(), "lornetia-user-tests-" + Environment.ProcessId);
             Directory.CreateDirectory(folder);
             Environment.SetEnvironmentVariable("LORNETIA_DATA_PATH", folder);
             // No request leaves this machine: nothing listens on port 9 unless a test starts a server.

@@ -87,7 +87,7 @@ namespace Lornetia.Tests
             Assert.True(user.UpdateHighscore(E(0), E(100)));
             Assert.False(user.UpdateHighscore(E(0), E(100)) || user.UpdateHighscore(E(0), E(50)));
             Assert.True(user.UpdateHighscore(E(0), E(150)) && user.UpdateHighscore(E(1), E(10)));
-            Assert.Equal(new[] { 0, 1 }, user.GetChangedLifficultyLevels.Select(change => change[0].Value));
+            Assert.Equal(new[] { (0, 150), (1, 10) }, user.GetChangedLifficultyLevels.Select(change => (change[0].Value, change[1].Value)));
             Assert.True(user.GetHighscore(E(0), out var best) && best == 150 && user.HasReached(E(0), E(150)));
             Assert.False(user.HasReached(E(0), E(151)) || user.HasReached(E(5), E(0)));
             user.ClearChanges();
@@ -390,6 +390,9 @@ namespace Lornetia.Tests
             ad.RemoveInterstitial();
             ad.RemoveInterstitial();
             Assert.Equal((false, 1), (interstitial.activeSelf, done));
+            using var log = new LogCapture();
+            new GameObject("Ad without containers").AddComponent<CustomAd>().ShowInterstitial(() => done++);
+            Assert.Equal((2, 0), (done, log.Lines.Count));
         }
 
         // 13 Error reports
@@ -427,6 +430,12 @@ namespace Lornetia.Tests
                 var mark = "retry " + Guid.NewGuid();
                 UnityEngine.Debug.LogError(mark);
                 Assert.True(Until(scene, () => log.Lines.Any(line => line.StartsWith("Error: unity: "))));
+                // Each failed try is logged two seconds on, and that log line is not reported in turn.
+                Func<int> failures = () => log.Lines.Count(line => line.StartsWith("Error: unity: "));
+                Assert.True(Until(scene, () => failures() >= 2, 10));
+                var logged = Time.time;
+                Until(scene, () => Time.time > logged + 1f);
+                Assert.Equal(2, failures());
                 Thread.Sleep(200); // the requests of the last frame are refused before the server starts
                 var file = StartReplacement(port).File;
                 Assert.True(Until(scene, () => Reports(file).Any(report => report.Text.Contains(mark)), 10));

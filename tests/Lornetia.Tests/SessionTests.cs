@@ -250,6 +250,14 @@ namespace Lornetia.Tests
         public void OrientationReportsDuringOtherTasksAreDroppedAndTheRewardFollowsTheTimeLeft()
         {
             var scene = Started();
+            var reports = new List<Vector3>();
+            ((AccelerationBasedInput)scene.FindComponent("AccelerationBasedInput")).OrientationChanged += reports.Add;
+            scene.Hold("upright");
+            scene.Wait(0.2f);
+            scene.Hold("flat");
+            scene.Wait(0.2f);
+            Assert.Equal(new[] { Vector3.up, Vector3.forward }, reports);
+
             var call = Game.WaitForCall(scene);
             while (call == Game.SitUp || call == Game.LayDown)
             {
@@ -295,6 +303,14 @@ namespace Lornetia.Tests
             LoseAndReturn(scene);
             Assert.Equal(0.25f / 0.3f, scene.Music.pitch, 3);
             Assert.Equal(0f, scene.Stars.emission.rateOverDistanceMultiplier);
+
+            // Shown again while it moves, it moves anew and goes.
+            var notification = (SpeedUpNotification)scene.FindComponent("SpeedUpNotification");
+            notification.Show();
+            scene.Wait(0.2f);
+            notification.Show();
+            scene.Wait(0.7f);
+            Assert.False(Shown(scene, "Speed-up notification"));
         }
 
         [Fact]

@@ -127,6 +127,7 @@ namespace Lornetia.Tests
         {
             try
             {
+                Microphone.SetDeviceCaps(0, 0); // a microphone that records at any rate
                 var blowDetection = Mic<BlowDetection>();
                 var heard = 0;
                 blowDetection.BlowDetected += () => heard++;
@@ -138,15 +139,38 @@ namespace Lornetia.Tests
                 Assert.Equal(2, Listen(15, true, () => heard));
                 Object.Destroy(blowDetection.gameObject);
 
+                // A brief noise in which only the loudest value counts as a peak is no blow.
+                var strict = Scene.Wire(Scene.Wire(Mic<BlowDetection>(), "_realValueCap", 0.99f), "_minValueCap", 0.001f);
+                strict.BlowDetected += () => heard++;
+                EngineHost.Step(1 / 30f);
+                strict.Clear();
+                Listen(1, true, () => heard);
+                Assert.Equal(2, Listen(30, false, () => heard));
+                Object.Destroy(strict.gameObject);
+
                 var micHandle = Mic<MicHandle>();
                 heard = 0;
                 micHandle.BlowDetected += () => heard++;
                 Assert.Equal(0, Listen(30, false, () => heard));
                 Assert.InRange(Listen(15, true, () => heard), 1, 15);
+                Object.Destroy(micHandle.gameObject);
+
+                var noiseCluster = Mic<NoiseClusterBlowDetection>();
+                heard = 0;
+                noiseCluster.BlowDetected += () => heard++;
+                Assert.Equal(0, Listen(30, false, () => heard));
+                Assert.Equal(1, Listen(30, true, () => heard));
+
+                // Without a microphone the game goes on.
+                Microphone.SetDevices();
+                Mic<MicHandle>();
+                Assert.True(System.Threading.Tasks.Task.Run(() => Steps(2, 1 / 30f)).Wait(5000));
             }
             finally
             {
                 Microphone.SetBlowing(false);
+                Microphone.SetDeviceCaps();
+                Microphone.SetDevices("Built-in Microphone");
             }
         }
 
@@ -310,6 +334,8 @@ namespace Lornetia.Tests
             Assert.True(new EncodedBool() == false);
             Assert.True(yes.Equals(new EncodedBool(true)) && yes.Equals((object)new EncodedBool(true)) && !yes.Equals(new EncodedBool(false)) && !yes.Equals(null) && !yes.Equals(true));
             Assert.Equal(yes.GetHashCode(), new EncodedBool(true).GetHashCode());
+            EncodedBool none = null;
+            Assert.True(none == null && yes != null && !(yes == null) && !(none != null));
             yes.Value = false;
             Assert.True(yes == false && yes != true && yes == new EncodedBool());
         }

@@ -9,6 +9,8 @@ namespace Assets.Utilities.Logging
         [SerializeField]
         private bool _enableInEditor;
 
+        private bool _loggingUploadFailure;     // the reporter's own failure is not reported again
+
         private void Awake()
         {
             Application.logMessageReceived += ApplicationOnLogMessageReceived;
@@ -16,7 +18,7 @@ namespace Assets.Utilities.Logging
 
         private void ApplicationOnLogMessageReceived(string condition, string stackTrace, LogType type)
         {
-            if (type == LogType.Log || type == LogType.Warning)
+            if (type == LogType.Log || type == LogType.Warning || _loggingUploadFailure)
                 return;
             string text = SystemInfo.deviceModel + "\r\n" + SystemInfo.operatingSystem + "\r\n" + condition +
                           "\r\n" + stackTrace;
@@ -53,9 +55,11 @@ namespace Assets.Utilities.Logging
                         StartCoroutine(Upload(type, data, tryCounter + 1));
                     }
 
+                    _loggingUploadFailure = true;
                     Debug.LogError(string.IsNullOrEmpty(www.text)
                         ? "unity: " + (string.IsNullOrEmpty(www.error) ? "unknown error" : www.error)
                         : "server: " + www.text);
+                    _loggingUploadFailure = false;
                 }
             }
         }

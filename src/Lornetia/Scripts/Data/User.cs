@@ -53,8 +53,12 @@ namespace Assets.Lornetia.Scripts.Data {
         public bool UpdateHighscore(EncodedInt difficultyLevel, EncodedInt score) {
             if (!_highscores.ContainsKey(difficultyLevel) || _highscores[difficultyLevel].Value < score.Value) {
                 _highscores[difficultyLevel] = score;
-                if (_highscoreChanges.Find(entry => entry[0] == difficultyLevel) == null) {
+                var change = _highscoreChanges.Find(entry => entry[0] == difficultyLevel);
+                if (change == null) {
                     _highscoreChanges.Add(new[] { difficultyLevel, score });
+                }
+                else {
+                    change[1] = score;
                 }
                 _lastChangeTimeStamp = DateTime.Now.Ticks;
                 return true;
@@ -179,7 +183,7 @@ namespace Assets.Lornetia.Scripts.Data {
         
         public static void SaveData() {
             try {
-                var userDataPath = _user.Id == User.DefaultUserId ? StaticData.UserDataFilePath : StaticData.UserDataFilePath.Replace("user", _user.Id);
+                var userDataPath = _user.Id == User.DefaultUserId ? StaticData.UserDataFilePath : UserDataFilePathOf(_user.Id);
                 var userJson = _user.ToJson();
                 var bytes = Cryption.Encrypt(System.Text.Encoding.Default.GetBytes(userJson));
                 System.IO.File.WriteAllBytes(userDataPath, bytes);
@@ -202,7 +206,7 @@ namespace Assets.Lornetia.Scripts.Data {
         public static void UseUser(string id, string name = null) {
             if (id == User.DefaultUserId) { return; }
             
-            var externalUserPath = StaticData.UserDataFilePath.Replace("user", id);
+            var externalUserPath = UserDataFilePathOf(id);
             _user = LoadUser(externalUserPath, _user);
             _user.Id = id;
             _user.Name = name ?? id;
@@ -214,6 +218,11 @@ namespace Assets.Lornetia.Scripts.Data {
             UserSwitched.Invoke();
         }
         
+        private static string UserDataFilePathOf(string id) {
+            var path = StaticData.UserDataFilePath;
+            return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), System.IO.Path.GetFileName(path).Replace("user", id));
+        }
+
         private static User LoadUser(string userDataFilePath, User defaultUser = null) {
             try {
                 if (System.IO.File.Exists(userDataFilePath)) {

@@ -166,7 +166,6 @@ namespace Assets.Lornetia.Scripts.Logic {
                         ) {
                             _orientation = currentOrientation;
                             _coroutine = StartCoroutine(BroadcastOrientationChangeWithDelay(currentOrientation, 0.025f));
-                            OrientationChanged.Invoke(currentOrientation);                            
                         }
                     }
                 }

@@ -64,6 +64,7 @@ namespace Assets.Lornetia.Scripts.Logic {
             if (max > _maxValue) {
                 _maxValue = max;
             }
+            _peaksCount = 0;
             foreach (var queueSample in _spectrumSamples) {
                 for (var i = 0; i < queueSample.Length; i++) {
                     var normalized = queueSample[i] / _maxValue;
@@ -84,7 +85,7 @@ namespace Assets.Lornetia.Scripts.Logic {
         private IEnumerator StartMicListener() {
             const string mic = "Built-in Microphone";
             Microphone.GetDeviceCaps(mic, out var minFreq, out var maxFreq);
-            var frequency = (minFreq + maxFreq) / 2;
+            var frequency = maxFreq > 0 ? (minFreq + maxFreq) / 2 : 44100; // 0, 0: any rate
             _freqScale = 48000f / frequency;
             _audioSource.clip = Microphone.Start(mic, true, 1, frequency);
             _audioSource.loop = true;

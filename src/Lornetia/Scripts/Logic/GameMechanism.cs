@@ -178,6 +178,11 @@ namespace Assets.Lornetia.Scripts.Logic
             if (_sessionCoroutine != null && cancelRunning)
             {
                 StopCoroutine(_sessionCoroutine);
+                if (_progressCoroutine != null)
+                {
+                    StopCoroutine(_progressCoroutine);
+                }
+                _progressCoroutine = null;
             }
 
             _difficulty = difficulty;

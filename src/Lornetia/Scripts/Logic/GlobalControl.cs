@@ -130,18 +130,18 @@ namespace Assets.Lornetia.Scripts.Logic
 
             if (_selectedDifficultyIdx.Value < 0)
             {
-                _selectedDifficultyIdx.Value = 0;
                 Debug.LogWarning(
                     "Difficulty idx of " + _selectedDifficultyIdx + " was clamped to 0");
+                _selectedDifficultyIdx.Value = 0;
             }
             else
             {
                 var maxDifficulty = _difficultySetups.Length - 1;
                 if (_selectedDifficultyIdx.Value > maxDifficulty)
                 {
-                    _selectedDifficultyIdx.Value = maxDifficulty;
                     Debug.LogWarning(
                         "Difficulty idx of " + _selectedDifficultyIdx + " was clamped to " + maxDifficulty);
+                    _selectedDifficultyIdx.Value = maxDifficulty;
                 }
             }
             Score = 0;
@@ -165,7 +165,7 @@ namespace Assets.Lornetia.Scripts.Logic
             Screen.sleepTimeout = SleepTimeout.SystemSetting;
 
             // Keeps _user pointing at the active user whenever the user changes.
-            UserManager.UserSwitched += () => _user = UserManager.ActiveUser;
+            UserManager.UserSwitched += this.UserManagerOnUserSwitched;
             _user = UserManager.ActiveUser;
             _gameMechanism = GetComponent<GameMechanism>();
 
@@ -202,6 +202,16 @@ namespace Assets.Lornetia.Scripts.Logic
             {
                 _leaveStayOverlay.SetActive(!_leaveStayOverlay.activeInHierarchy);
             }
+        }
+
+        private void OnDestroy()
+        {
+            UserManager.UserSwitched -= this.UserManagerOnUserSwitched;
+        }
+
+        private void UserManagerOnUserSwitched()
+        {
+            _user = UserManager.ActiveUser;
         }
 
         private void GameMechanismOnRightReaction(PlayersTask rightAction, float progress)

@@ -80,7 +80,11 @@ namespace Assets.Lornetia.Scripts.Logic
         private void StartMicListener()
         {
             Microphone.GetDeviceCaps(DeviceName, out var minFreq, out var maxFreq);
-            _audio.clip = Microphone.Start(DeviceName, true, 2, (minFreq + maxFreq) / 2);
+            _audio.clip = Microphone.Start(DeviceName, true, 2, maxFreq > 0 ? (minFreq + maxFreq) / 2 : 44100); // 0, 0: any rate
+            if (!Microphone.IsRecording(DeviceName))
+            {
+                return;
+            }
             while (Microphone.GetPosition(DeviceName) <= 0) {}
             _audio.Play();
         }
@@ -161,7 +165,7 @@ namespace Assets.Lornetia.Scripts.Logic
                 analyze = true;
             }
 
-            if (_eventTriggered || !analyze || _queue.Count < 7)
+            if (_eventTriggered || !analyze || _queue.Count < _queueSize)
             {
                 return;
             }

@@ -121,7 +121,7 @@ namespace Assets.Lornetia.Scripts.Logic
         {
             Microphone.GetDeviceCaps("Built-in Microphone", out var minFreq, out var maxFreq);
 
-            var frequency = Mathf.Max((minFreq + maxFreq) / 2, 1);
+            var frequency = maxFreq > 0 ? (minFreq + maxFreq) / 2 : 44100; // 0, 0: any rate
             _freqScale = 48000f / frequency;
             _audioSource.clip = Microphone.Start("Built-in Microphone", true, 1, frequency);
             _audioSource.loop = true;

@@ -23,6 +23,10 @@ namespace Assets.Lornetia.Scripts.Logic
             }
             transform.position = new Vector3(_offset.x - _range, _offset.y, _offset.z);
             StopAllCoroutines();
+            if (gameObject.activeInHierarchy)
+            {
+                StartCoroutine(Animate());
+            }
             gameObject.SetActive(true);
         }
 

@@ -47,8 +47,8 @@ namespace Assets.Lornetia.Scripts.Servieces
 
         private void Awake()
         {
-            _bannerContainer.SetActive(false);
-            _interstitialContainer.SetActive(false);
+            if (_bannerContainer != null) _bannerContainer.SetActive(false);
+            if (_interstitialContainer != null) _interstitialContainer.SetActive(false);
         }
     }
 }

@@ -66,12 +66,12 @@ namespace Assets.Utilities.Types.Encoded
 
         public static bool operator ==(EncodedBool a, EncodedBool b)
         {
-            return a.Value == b.Value;
+            return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b);
         }
 
         public static bool operator !=(EncodedBool a, EncodedBool b)
         {
-            return a.Value != b.Value;
+            return !(a == b);
         }
 
         public static bool operator ==(EncodedBool a, bool b)
