@@ -164,7 +164,9 @@ namespace Lornetia.Tests
                 // Without a microphone the game goes on.
                 Microphone.SetDevices();
                 Mic<MicHandle>();
-                Assert.True(System.Threading.Tasks.Task.Run(() => Steps(2, 1 / 30f)).Wait(5000));
+                var frames = new System.Threading.Thread(() => Steps(2, 1 / 30f)) { IsBackground = true };
+                frames.Start();
+                Assert.True(frames.Join(5000));
             }
             finally
             {
