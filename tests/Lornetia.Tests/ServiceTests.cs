@@ -66,7 +66,7 @@ namespace Lornetia.Tests
                 var carol = UserManager.ActiveUser;
                 Assert.Equal(("carol", "Carol", 1), (carol.Id, carol.Name, switched));
                 Assert.True(carol.GetHighscore(E(2), out var two) && two == 420 && carol.GetHighscore(E(101), out var hundredOne) && hundredOne == 77);
-                Assert.Equal(2, carol.GetChangedLifficultyLevels.Length);
+                Assert.Equal(2, carol.GetChangedDifficultyLevels.Length);
                 Assert.Equal((1, 3), (carol.Statistics.SucceededTaskCounter(PlayersTask.Touch).Value, carol.Statistics.NumberOfMultiplayerSessions.Value));
                 Assert.False(File.Exists(StaticData.UserDataFilePath));
             }
@@ -87,13 +87,13 @@ namespace Lornetia.Tests
             Assert.True(user.UpdateHighscore(E(0), E(100)));
             Assert.False(user.UpdateHighscore(E(0), E(100)) || user.UpdateHighscore(E(0), E(50)));
             Assert.True(user.UpdateHighscore(E(0), E(150)) && user.UpdateHighscore(E(1), E(10)));
-            Assert.Equal(new[] { (0, 150), (1, 10) }, user.GetChangedLifficultyLevels.Select(change => (change[0].Value, change[1].Value)));
+            Assert.Equal(new[] { (0, 150), (1, 10) }, user.GetChangedDifficultyLevels.Select(change => (change[0].Value, change[1].Value)));
             Assert.True(user.GetHighscore(E(0), out var best) && best == 150 && user.HasReached(E(0), E(150)));
             Assert.False(user.HasReached(E(0), E(151)) || user.HasReached(E(5), E(0)));
             user.ClearChanges();
             Assert.False(user.HasChanges);
             Assert.True(user.UpdateHighscore(E(0), E(200)));
-            Assert.Single(user.GetChangedLifficultyLevels);
+            Assert.Single(user.GetChangedDifficultyLevels);
         }
 
         [Fact]
@@ -126,7 +126,7 @@ namespace Lornetia.Tests
                 user.Update(other);
                 Assert.True(user.GetHighscore(E(0), out var zero) && zero == 30 && user.GetHighscore(E(1), out var one) && one == 300);
                 Assert.True(user.HasChanges && user.Statistics.NumberOfSinglePlayerSessions == 2);
-                Assert.Equal(30, user.GetChangedLifficultyLevels.Single()[1].Value);
+                Assert.Equal(30, user.GetChangedDifficultyLevels.Single()[1].Value);
                 var otherVersion = User.New(new byte[] { 0, 1, 0 });
                 otherVersion.UpdateHighscore(E(0), E(999));
                 otherVersion.Statistics.NumberOfSinglePlayerSessions = E(5);

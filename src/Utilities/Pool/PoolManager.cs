@@ -57,10 +57,10 @@ namespace Assets.Utilities.Pool
         /// </summary>
         /// <param name="prefab">prefab to instantiate</param>
         /// <param name="poolName">name of the pool</param>
-        /// <param name="initalNumber">number of initial created objects</param>
+        /// <param name="initialNumber">number of initial created objects</param>
         /// <param name="parent">parent transform of the pool objects</param>
         /// <returns>null when a pool with the name already exists</returns>
-        public GameObjectsPool Add(GameObject prefab, string poolName, int initalNumber, Transform parent = null)
+        public GameObjectsPool Add(GameObject prefab, string poolName, int initialNumber, Transform parent = null)
         {
             if (_pools.ContainsKey(poolName))
                 return null;
@@ -71,7 +71,7 @@ namespace Assets.Utilities.Pool
                 poolParent.transform.parent = transform;
                 parent = poolParent.transform;
             }
-            var pool = new GameObjectsPool(prefab, parent, initalNumber < 0 ? 0 : initalNumber);
+            var pool = new GameObjectsPool(prefab, parent, initialNumber < 0 ? 0 : initialNumber);
             _pools[poolName] = pool;
             return pool;
         }

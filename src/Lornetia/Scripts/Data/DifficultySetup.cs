@@ -28,17 +28,17 @@ namespace Assets.Lornetia.Scripts.Data
 
         public float InitialBeatSegmentDuration => Mathf.Lerp(_maxBeatSegmentDuration, _minBeatSegmentDuration, _maxToMinBaseSegmentProgress.Evaluate(0));
 
-        public bool EnablePlayerAssintance { get => _enablePlayerAssintance; set => _enablePlayerAssintance = value; }
+        public bool EnablePlayerAssistance { get => _enablePlayerAssintance; set => _enablePlayerAssintance = value; }
 
-        public bool GetBeatSegmentDuration(float speedLevel, float numberOfSuscededTasks, ref float value)
+        public bool GetBeatSegmentDuration(float speedLevel, float numberOfSucceededTasks, ref float value)
         {
             if (speedLevel < _numberOfSpeedLevels)
             {
                 var speedUpProgress = speedLevel / _numberOfSpeedLevels;
                 var progress = _minToMaxSpeedUpProgress.Evaluate(speedUpProgress);
-                var requiredSuccesfullTasks = Mathf.Lerp(_minSuccessfullTasks, _maxSuccessfullTasks, progress);
+                var requiredSuccessfulTasks = Mathf.Lerp(_minSuccessfullTasks, _maxSuccessfullTasks, progress);
 
-                if (numberOfSuscededTasks >= requiredSuccesfullTasks)
+                if (numberOfSucceededTasks >= requiredSuccessfulTasks)
                 {
                     speedUpProgress = speedLevel / _numberOfSpeedLevels;
                     progress = _maxToMinBaseSegmentProgress.Evaluate(speedUpProgress);

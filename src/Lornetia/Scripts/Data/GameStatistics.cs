@@ -49,13 +49,13 @@ namespace Assets.Lornetia.Scripts.Data
 
         public void Consume(GameStatistics otherStatistics)
         {
-            foreach (var succededTaskCounter in otherStatistics._succeededTaskCounters)
+            foreach (var succeededTaskCounter in otherStatistics._succeededTaskCounters)
             {
-                if(!_succeededTaskCounters.ContainsKey(succededTaskCounter.Key))
+                if(!_succeededTaskCounters.ContainsKey(succeededTaskCounter.Key))
                 {
-                    _succeededTaskCounters[succededTaskCounter.Key] = new EncodedInt(0);
+                    _succeededTaskCounters[succeededTaskCounter.Key] = new EncodedInt(0);
                 }
-                _succeededTaskCounters[succededTaskCounter.Key] += otherStatistics._succeededTaskCounters[succededTaskCounter.Key];
+                _succeededTaskCounters[succeededTaskCounter.Key] += otherStatistics._succeededTaskCounters[succeededTaskCounter.Key];
             }
             _numberOfSinglePlayerSessions += otherStatistics._numberOfSinglePlayerSessions;
             _numberOfMultiplayerSessions += otherStatistics._numberOfMultiplayerSessions;

@@ -39,7 +39,7 @@ namespace Assets.Lornetia.Scripts.Data {
 
         public bool HasChanges => _highscoreChanges.Count > 0;
 
-        public EncodedInt[][] GetChangedLifficultyLevels => _highscoreChanges.ToArray();
+        public EncodedInt[][] GetChangedDifficultyLevels => _highscoreChanges.ToArray();
 
         public GameStatistics Statistics => _gameStatistics;
 

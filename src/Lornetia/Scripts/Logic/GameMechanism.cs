@@ -97,7 +97,7 @@ namespace Assets.Lornetia.Scripts.Logic
         /// </summary>
         private int _phaseId;
 
-        private enum PaseAction
+        private enum PhaseAction
         {
             GiveTask,
             GetResponse
@@ -112,7 +112,7 @@ namespace Assets.Lornetia.Scripts.Logic
         /// Successes at the current speed level, reset whenever the difficulty setup reports a
         /// speed-up.
         /// </summary>
-        private int _numberOfSuscededTasks;
+        private int _numberOfSucceededTasks;
 
         /// <summary>
         /// Length of one beat step in seconds; a task phase lasts eight of them.
@@ -254,7 +254,7 @@ namespace Assets.Lornetia.Scripts.Logic
 
                 _backgroundStarParticlesEmissionModule.rateOverDistanceMultiplier = 0.0f;
 
-                if (_difficulty.EnablePlayerAssintance)
+                if (_difficulty.EnablePlayerAssistance)
                 {
                     _playerAssistance.Hide();
                 }
@@ -291,13 +291,13 @@ namespace Assets.Lornetia.Scripts.Logic
                 // fraction is 1 - 2/8 = 0.75.
                 RightReaction(rightAction, 1f - (_phaseTime / _phaseDuration));
 
-                _numberOfSuscededTasks++;
+                _numberOfSucceededTasks++;
                 // _beatSegmentDuration changes only when the setup reports a speed-up, which then
                 // hands SoundManager the new tempo and restarts the success count from zero.
-                if (_difficulty.GetBeatSegmentDuration(_speedLevel, _numberOfSuscededTasks, ref _beatSegmentDuration))
+                if (_difficulty.GetBeatSegmentDuration(_speedLevel, _numberOfSucceededTasks, ref _beatSegmentDuration))
                 {
                     _speedLevel++;
-                    _numberOfSuscededTasks = 0;
+                    _numberOfSucceededTasks = 0;
                     _speedUpNotification.Show();
 
                     _backgroundStarParticlesEmissionModule.rateOverDistanceMultiplier =
@@ -306,7 +306,7 @@ namespace Assets.Lornetia.Scripts.Logic
                     soundManager.BeatSegmentDuration = _beatSegmentDuration;
                 }
 
-                if (_difficulty.EnablePlayerAssintance)
+                if (_difficulty.EnablePlayerAssistance)
                 {
                     _playerAssistance.Hide();
                 }
@@ -406,7 +406,7 @@ namespace Assets.Lornetia.Scripts.Logic
         /// </summary>
         private IEnumerator SessionRoutine()
         {
-            var phaseAction = PaseAction.GiveTask;
+            var phaseAction = PhaseAction.GiveTask;
             var counter = 0; // round/beat indicator
             // Flips on every step 1 once phases run; only when it is 1 does step 1 close the
             // response window, which makes the window two bars long.
@@ -430,7 +430,7 @@ namespace Assets.Lornetia.Scripts.Logic
             _uiBack.SetActive(true);
 
             _withoutPassCounter = 0;
-            _numberOfSuscededTasks = 0;
+            _numberOfSucceededTasks = 0;
 
             _playerController.Sleep();
 
@@ -446,7 +446,7 @@ namespace Assets.Lornetia.Scripts.Logic
                 // At the start of steps 0 and 1 the routine polls ActiveTask, so a matching state
                 // counts even when no Executed report arrives.
                 if (_nextTask != PlayersTask.Pass && 
-                    _result == PlayersTaskResult.Waiting && phaseAction == PaseAction.GetResponse)
+                    _result == PlayersTaskResult.Waiting && phaseAction == PhaseAction.GetResponse)
                 {
                     if (counter == 0 || counter == 1)
                     {
@@ -470,9 +470,9 @@ namespace Assets.Lornetia.Scripts.Logic
                         // a Pass rest.
                         if (_phaseId > -1)
                         {
-                            if (taskRequestCounter == 1 && phaseAction == PaseAction.GetResponse)
+                            if (taskRequestCounter == 1 && phaseAction == PhaseAction.GetResponse)
                             {
-                                phaseAction = PaseAction.GiveTask;
+                                phaseAction = PhaseAction.GiveTask;
                             }
 
                             taskRequestCounter = 1 - taskRequestCounter;
@@ -487,7 +487,7 @@ namespace Assets.Lornetia.Scripts.Logic
                             // Still Waiting when the window closes means no decision came in time:
                             // a Pass or a matching ActiveTask counts as done, anything else is a
                             // time-up failure.
-                            if (_result == PlayersTaskResult.Waiting && phaseAction == PaseAction.GiveTask)
+                            if (_result == PlayersTaskResult.Waiting && phaseAction == PhaseAction.GiveTask)
                             {
                                 _result = _nextTask == PlayersTask.Pass || _nextTask == _playerController.ActiveTask ?
                                     PlayersTaskResult.Done : PlayersTaskResult.Failed;
@@ -501,7 +501,7 @@ namespace Assets.Lornetia.Scripts.Logic
                                 }
                             }
 
-                            if (phaseAction == PaseAction.GiveTask)
+                            if (phaseAction == PhaseAction.GiveTask)
                             {
                                 DefineNextTask();
 
@@ -522,11 +522,11 @@ namespace Assets.Lornetia.Scripts.Logic
                                     SoundManager.Instance.Play(SoundManager.SoundEffectName.Pass);
                                 }
 
-                                phaseAction = PaseAction.GetResponse;
+                                phaseAction = PhaseAction.GetResponse;
                                 _result = PlayersTaskResult.Waiting;
                                 wakeUp = true;
 
-                                if (_difficulty.EnablePlayerAssintance)
+                                if (_difficulty.EnablePlayerAssistance)
                                 {
                                     _playerAssistance.Show(_nextTask);
                                 }

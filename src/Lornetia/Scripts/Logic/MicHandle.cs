@@ -74,7 +74,7 @@ namespace Assets.Lornetia.Scripts.Logic
 
             var pitchValue = AnalyzeSound(_audio);
             NoiseBasedDetection(pitchValue);
-            SteadyValuesBasedDetecion(pitchValue);
+            SteadyValuesBasedDetection(pitchValue);
         }
 
         private void StartMicListener()
@@ -146,7 +146,7 @@ namespace Assets.Lornetia.Scripts.Logic
             _detectionTime = 0;
         }
 
-        private void SteadyValuesBasedDetecion(float pitchValue)
+        private void SteadyValuesBasedDetection(float pitchValue)
         {
             var analyze = false;
             if ((int) pitchValue > 0)

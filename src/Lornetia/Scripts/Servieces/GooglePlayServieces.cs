@@ -176,7 +176,7 @@ namespace Assets.Lornetia.Scripts.Servieces
             var user = UserManager.ActiveUser;
             if (!user.HasChanges) return;
 
-            var data = user.GetChangedLifficultyLevels;
+            var data = user.GetChangedDifficultyLevels;
             user.ClearChanges();
             CheckForNewHighscoreAndUpload(ToUploadData(data));
         }
@@ -211,14 +211,14 @@ namespace Assets.Lornetia.Scripts.Servieces
             CheckForNewHighscoreAndUpload(data, nextIdx, retryCounter);
         }
         
-        private static GpgsIdScorePair[] ToUploadData(EncodedInt[][] difficultyLevles)
+        private static GpgsIdScorePair[] ToUploadData(EncodedInt[][] difficultyLevels)
         {
-            var result = new GpgsIdScorePair[difficultyLevles.Length];
+            var result = new GpgsIdScorePair[difficultyLevels.Length];
 
             for (int i = 0; i < result.Length; i++)
             {
                 string gpgsId = null;
-                switch (difficultyLevles[i][0].Value)
+                switch (difficultyLevels[i][0].Value)
                 {
                     case 0: gpgsId = "YOUR_LEADERBOARD_ID_0"; break;
                     case 1: gpgsId = "YOUR_LEADERBOARD_ID_1"; break;
@@ -228,7 +228,7 @@ namespace Assets.Lornetia.Scripts.Servieces
                     case 102: gpgsId = "YOUR_LEADERBOARD_ID_102"; break;
                     default: break;
                 }
-                result[i] = new GpgsIdScorePair(gpgsId, difficultyLevles[i][1]);
+                result[i] = new GpgsIdScorePair(gpgsId, difficultyLevels[i][1]);
             }
 
             return result;
