@@ -95,8 +95,8 @@ namespace Assets.Utilities.Localisation
             {
                 var blockDictionary = _data[dataBlock.Key] = new Dictionary<string, string>();
                 var languageBlock = (Dictionary<string, object>) dataBlock.Value;
-                foreach (var key in languageBlock)
-                    blockDictionary[key.Key] = (string) key.Value;
+                foreach (var entry in languageBlock)
+                    blockDictionary[entry.Key] = (string) entry.Value;
             }
         }
 

@@ -29,7 +29,7 @@ namespace Assets.Lornetia.Scripts.Logic {
         private int _shakeCounter;
         private float _lastAmplitude;
         private int _amplitudeSlopeChanges;
-        private int _deltaOrientation;
+        private int _amplitudeSlopeSign;
         
         // gyroscrope available
         private bool _supportsGyroscope;
@@ -66,7 +66,7 @@ namespace Assets.Lornetia.Scripts.Logic {
             _remainingDetectionTime = -1;
             _lastAmplitude = 0;
             _amplitudeSlopeChanges = 0;
-            _deltaOrientation = 0;
+            _amplitudeSlopeSign = 0;
             if (_coroutine != null) {
                 StopCoroutine(_coroutine);
                 _coroutine = null;
@@ -98,13 +98,13 @@ namespace Assets.Lornetia.Scripts.Logic {
                 if (_remainingDetectionTime < 0) {
                     _remainingDetectionTime = _shakeDetectionWindow;
                     _amplitudeSlopeChanges = 1;
-                    _deltaOrientation = (int)Mathf.Sign(amplitude);
+                    _amplitudeSlopeSign = (int)Mathf.Sign(amplitude);
                 }
-                else {// get orientation and count the changes
+                else {// get the slope sign and count the changes
                     var amplitudeDelta = (int)Mathf.Sign(amplitude - _lastAmplitude);
-                    if (amplitudeDelta != _deltaOrientation) {
+                    if (amplitudeDelta != _amplitudeSlopeSign) {
                         _amplitudeSlopeChanges++;
-                        _deltaOrientation = amplitudeDelta;
+                        _amplitudeSlopeSign = amplitudeDelta;
                     }
                 }
             }

@@ -40,7 +40,7 @@ namespace Assets.Puzzle.Scripts.Utility
         public int UsedInstancesCount { get { return _inUseCounter; } }
 
         public IEnumerable<GameObject> StoredElements { get { return new StackToGameObjectEnumerable(_storedInstances); } }
-        public IEnumerable<GameObject> InUseElements { get { return new ScorableChainToGameObjectEnumerable(_inUseRef); } }
+        public IEnumerable<GameObject> InUseElements { get { return new StorableChainToGameObjectEnumerable(_inUseRef); } }
 
         public GameObject Get(bool active = true)
         {
@@ -169,18 +169,18 @@ namespace Assets.Puzzle.Scripts.Utility
             }
         }
 
-        private class ScorableChainToGameObjectEnumerable : IEnumerable<GameObject>
+        private class StorableChainToGameObjectEnumerable : IEnumerable<GameObject>
         {
             private readonly Storable _storable;
 
-            public ScorableChainToGameObjectEnumerable(Storable storable)
+            public StorableChainToGameObjectEnumerable(Storable storable)
             {
                 _storable = storable;
             }
 
             public IEnumerator<GameObject> GetEnumerator()
             {
-                return new ScorableChainToGameObjectEnumerator(_storable);
+                return new StorableChainToGameObjectEnumerator(_storable);
             }
 
             IEnumerator IEnumerable.GetEnumerator()
@@ -189,12 +189,12 @@ namespace Assets.Puzzle.Scripts.Utility
             }
         }
 
-        private class ScorableChainToGameObjectEnumerator : IEnumerator<GameObject>
+        private class StorableChainToGameObjectEnumerator : IEnumerator<GameObject>
         {
             private Storable _storable;
             private Storable _current;
 
-            public ScorableChainToGameObjectEnumerator(Storable storable)
+            public StorableChainToGameObjectEnumerator(Storable storable)
             {
                 _storable = storable;
             }
