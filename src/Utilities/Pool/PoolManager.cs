@@ -83,11 +83,11 @@ namespace Assets.Utilities.Pool
         /// <returns>true on success, false when the pool don't exists</returns>
         public bool Remove(GameObjectsPool pool)
         {
-            foreach (KeyValuePair<string, GameObjectsPool> vp in _pools)
+            foreach (KeyValuePair<string, GameObjectsPool> entry in _pools)
             {
-                if (vp.Value == pool)
+                if (entry.Value == pool)
                 {
-                    _pools.Remove(vp.Key);
+                    _pools.Remove(entry.Key);
                     return true;
                 }
             }
@@ -169,8 +169,8 @@ namespace Assets.Utilities.Pool
 
             if (_poolManager == this)
             {
-                foreach (var v in _pools.Values)
-                    v.DestroyAll();
+                foreach (var pool in _pools.Values)
+                    pool.DestroyAll();
                 _poolManager = null;
             }
         }
@@ -184,22 +184,22 @@ namespace Assets.Utilities.Pool
 
                 for (int i = 0; i < _toInstantiate.Length; i++)
                 {
-                    PoolData c = _toInstantiate[i];
+                    PoolData poolData = _toInstantiate[i];
 
-                    if (!_pools.ContainsKey(c.Name))
+                    if (!_pools.ContainsKey(poolData.Name))
                     {
-                        Transform poolParent = c.Parent;
+                        Transform poolParent = poolData.Parent;
                         if (poolParent == null)
                         {
-                            var go = new GameObject(c.Name + "(Container)");
+                            var go = new GameObject(poolData.Name + "(Container)");
                             go.transform.parent = transform;
                             poolParent = go.transform;
                         }
-                        var pool = new GameObjectsPool(c.Prefab, poolParent, c.InitialNumber);
-                        _pools[c.Name] = pool;
+                        var pool = new GameObjectsPool(poolData.Prefab, poolParent, poolData.InitialNumber);
+                        _pools[poolData.Name] = pool;
                     }
                     else
-                        Debug.LogWarning("PoolManager: can't instantiate '" + c.Name + "', a pool with this name already exist!");
+                        Debug.LogWarning("PoolManager: can't instantiate '" + poolData.Name + "', a pool with this name already exist!");
                 }
 
                 _initialized = true;

@@ -105,9 +105,9 @@ namespace Assets.Lornetia.Scripts.Data
             }
             else
             {
-                foreach (var tc in _succeededTaskCounters)
+                foreach (var taskCounter in _succeededTaskCounters)
                 {
-                    msg += tc.Key + " > " + tc.Value + "\r\n";
+                    msg += taskCounter.Key + " > " + taskCounter.Value + "\r\n";
                 }
             }
             msg += _numberOfSinglePlayerSessions + "\r\n";

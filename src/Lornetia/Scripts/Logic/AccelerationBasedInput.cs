@@ -172,9 +172,9 @@ namespace Assets.Lornetia.Scripts.Logic {
             }
         }
 
-        private IEnumerator BroadcastOrientationChangeWithDelay(Vector3 o, float delay) {
+        private IEnumerator BroadcastOrientationChangeWithDelay(Vector3 orientation, float delay) {
             yield return new WaitForSeconds(delay);
-            OrientationChanged.Invoke(o);
+            OrientationChanged.Invoke(orientation);
             _coroutine = null;
         }
 

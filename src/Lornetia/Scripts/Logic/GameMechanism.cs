@@ -679,14 +679,14 @@ namespace Assets.Lornetia.Scripts.Logic
         /// </summary>
         private void MoveUp(int idx)
         {
-            var pu = _taskCounters[idx];
-            pu.Count++;
+            var taskCounter = _taskCounters[idx];
+            taskCounter.Count++;
 
-            var newIdx = idx + pu.Count;
+            var newIdx = idx + taskCounter.Count;
             if (newIdx >= _taskCounters.Length - 1)
             {
                 newIdx = _taskCounters.Length - 1;
-                pu.Count = 0;
+                taskCounter.Count = 0;
             }
 
             for (var idxF = idx; idxF < newIdx; idxF++)
@@ -694,7 +694,7 @@ namespace Assets.Lornetia.Scripts.Logic
                 _taskCounters[idxF] = _taskCounters[idxF + 1];
             }
 
-            _taskCounters[newIdx] = pu;
+            _taskCounters[newIdx] = taskCounter;
         }
     }
 }

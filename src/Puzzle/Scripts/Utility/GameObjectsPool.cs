@@ -45,35 +45,35 @@ namespace Assets.Puzzle.Scripts.Utility
         public GameObject Get(bool active = true)
         {
             GameObject go;
-            Storable s;
+            Storable storable;
             if (_storedInstances.Count > 0)
             {
-                s = _storedInstances.Pop();
-                go = s.gameObject;
+                storable = _storedInstances.Pop();
+                go = storable.gameObject;
             }
             else
             {
                 go = UnityEngine.Object.Instantiate(_prefab);
                 go.transform.SetParent(_parent);
                 go.name = go.name.Replace("Clone", _idCounter.ToString());
-                s = go.AddComponent<Storable>();
-                s.hideFlags = HideFlags.HideInInspector;
-                s.Pool = this;
-                s.UpdatePoolableGameObjectInterfaces();
+                storable = go.AddComponent<Storable>();
+                storable.hideFlags = HideFlags.HideInInspector;
+                storable.Pool = this;
+                storable.UpdatePoolableGameObjectInterfaces();
                 ++_idCounter;
             }
 
             if (_inUseRef == null)
-                _inUseRef = s;
+                _inUseRef = storable;
             else
             {
-                s.Next = _inUseRef;
-                _inUseRef.Previous = s;
-                _inUseRef = s;
+                storable.Next = _inUseRef;
+                _inUseRef.Previous = storable;
+                _inUseRef = storable;
             }
             ++_inUseCounter;
-            for (int i = 0; i < s.PoolableGameObjects.Length; i++)
-                s.PoolableGameObjects[i].Init(s);
+            for (int i = 0; i < storable.PoolableGameObjects.Length; i++)
+                storable.PoolableGameObjects[i].Init(storable);
             go.SetActive(active);
             return go;
         }
@@ -96,9 +96,9 @@ namespace Assets.Puzzle.Scripts.Utility
         {
             while (_inUseRef != null)
             {
-                GameObject o = _inUseRef.gameObject;
+                GameObject instance = _inUseRef.gameObject;
                 _inUseRef = _inUseRef.Next;
-                UnityEngine.Object.Destroy(o);
+                UnityEngine.Object.Destroy(instance);
             }
             _inUseCounter = 0;
 
