@@ -89,8 +89,7 @@ namespace Assets.Utilities.Localisation
             if (text == null || string.IsNullOrEmpty(text.text))
                 return;
 
-            object obj = Json.Deserialize(text.text);
-            var dictionary = (Dictionary<string, object>) obj;
+            var dictionary = (Dictionary<string, object>) Json.Deserialize(text.text);
             foreach (var dataBlock in dictionary)
             {
                 var blockDictionary = _data[dataBlock.Key] = new Dictionary<string, string>();

@@ -195,8 +195,7 @@ namespace Assets.Utilities.Pool
                             go.transform.parent = transform;
                             poolParent = go.transform;
                         }
-                        var pool = new GameObjectsPool(poolData.Prefab, poolParent, poolData.InitialNumber);
-                        _pools[poolData.Name] = pool;
+                        _pools[poolData.Name] = new GameObjectsPool(poolData.Prefab, poolParent, poolData.InitialNumber);
                     }
                     else
                         Debug.LogWarning("PoolManager: can't instantiate '" + poolData.Name + "', a pool with this name already exist!");

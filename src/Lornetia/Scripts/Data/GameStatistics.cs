@@ -88,8 +88,7 @@ namespace Assets.Lornetia.Scripts.Data
                     list.Add(new EncodedInt((int)taskCounter.Key));
                     list.Add(taskCounter.Value);
                 }
-                var data = DataPacker.Pack(new List<byte[]> { EncodedInt.GetBytes(list), EncodedInt.ToByteArray(_numberOfSinglePlayerSessions), EncodedInt.ToByteArray(_numberOfMultiplayerSessions) });
-                return data;
+                return DataPacker.Pack(new List<byte[]> { EncodedInt.GetBytes(list), EncodedInt.ToByteArray(_numberOfSinglePlayerSessions), EncodedInt.ToByteArray(_numberOfMultiplayerSessions) });
             }
             catch (Exception)
             {

@@ -139,8 +139,7 @@ namespace Assets.Lornetia.Scripts.Data {
         public string ToJson() {
             var dataToPack = new List<byte[]>();
             foreach (var entry in _highscores) {
-                var bt = EncodedInt.GetBytes(new List<EncodedInt> { entry.Key, entry.Value });
-                dataToPack.Add(bt);
+                dataToPack.Add(EncodedInt.GetBytes(new List<EncodedInt> { entry.Key, entry.Value }));
             }
             _highscoresPacked = DataPacker.Pack(dataToPack);
             _gameStatisticsPacked = _gameStatistics.Pack();

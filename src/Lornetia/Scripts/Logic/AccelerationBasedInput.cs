@@ -143,9 +143,8 @@ namespace Assets.Lornetia.Scripts.Logic {
                 var shake = true;
                 //Basic orientation can be calculated via taking the dot product of 
                 //the accelerometer and reference axis vectors
-                var absDotAgainst0 = acceleration;
-                var absDotAgainst0U = Mathf.Abs(Vector3.Dot(absDotAgainst0, new Vector3(acceleration.x, 0, -1)));      // landscape
-                var absDotAgainst0O = Mathf.Abs(Vector3.Dot(absDotAgainst0, new Vector3(0, -1, acceleration.z)));      // portrait
+                var absDotAgainst0U = Mathf.Abs(Vector3.Dot(acceleration, new Vector3(acceleration.x, 0, -1)));      // landscape
+                var absDotAgainst0O = Mathf.Abs(Vector3.Dot(acceleration, new Vector3(0, -1, acceleration.z)));      // portrait
 
                 var threshold = 0.85f;
                 if(absDotAgainst0O > threshold) {

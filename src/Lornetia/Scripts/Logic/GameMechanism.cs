@@ -334,8 +334,7 @@ namespace Assets.Lornetia.Scripts.Logic
             // remains; pressing Escape here sets done so the next wait passes at once.
             yield return new WaitUntil(() =>
             {
-                var touchCount = Input.touchCount;
-                return touchCount == 0 || (done = Input.GetKeyDown(KeyCode.Escape));
+                return Input.touchCount == 0 || (done = Input.GetKeyDown(KeyCode.Escape));
             });
 
             yield return new WaitUntil(() => Input.touchCount > 0 || done || Input.GetKeyDown(KeyCode.Escape));

@@ -224,10 +224,9 @@ namespace Assets.Lornetia.Scripts.Logic
         private void GameMechanismOnSessionFinished()
         {
             // Collective statistic data V
-            var encodedInt = new EncodedInt(((_multiplayer ? 100 : 0) + _selectedDifficultyIdx.Value));
             // Highscores are kept per mode and difficulty: multiplayer adds 100, so multiplayer at
             // difficulty 2 uses 102 and single player uses 2.
-            _user.UpdateHighscore(encodedInt, _score);
+            _user.UpdateHighscore(new EncodedInt((_multiplayer ? 100 : 0) + _selectedDifficultyIdx.Value), _score);
             if (_multiplayer)
             {
                 _user.Statistics.NumberOfMultiplayerSessions++;

@@ -164,7 +164,7 @@ namespace Assets.Lornetia.Scripts.Servieces
             if (localUser.id != user.Id)
             {
                 UserManager.UseUser(localUser.id, localUser.userName);
-                if (user.CreatedOnThisDevice && user.Id == "anyone")
+                if (user.CreatedOnThisDevice && user.Id == User.DefaultUserId)
                 {
                     UserManager.ActiveUser.Update(user);
                 }
@@ -253,9 +253,7 @@ namespace Assets.Lornetia.Scripts.Servieces
                         var user = UserManager.ActiveUser;
                         fromGooglePlay.Consume(user.Statistics);
 
-                        var builder = new SavedGameMetadataUpdate.Builder();
-
-                        SavedGameMetadataUpdate updatedMetadata = builder.Build();
+                        var updatedMetadata = new SavedGameMetadataUpdate.Builder().Build();
 
                         PlayGamesPlatform.Instance.SavedGame.CommitUpdate(savedGameMetadata, updatedMetadata,
                             fromGooglePlay.Pack(), (requestStatus, metadata) =>
