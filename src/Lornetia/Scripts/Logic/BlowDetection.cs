@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Assets.Lornetia.Scripts;
 using UnityEngine;
 
 namespace Assets.Lornetia.Scripts.Logic {
